@@ -63,6 +63,9 @@ public class MainForm : Form
     readonly Button keywordApply = new();
     readonly Button keywordDelete = new();
     List<string> keywords = new();
+    // Set when the keyword file exists but could not be read, so SaveKeyword does not write the
+    // empty list over it.
+    bool keywordFileUnreadable;
 
     public MainForm()
     {
@@ -234,7 +237,7 @@ public class MainForm : Form
                 if (data?.Keywords != null) keywords = data.Keywords;
             }
         }
-        catch (System.Exception ex) { SetStatus("キーワードの読み込みに失敗しました: " + ex.Message, true); }
+        catch (System.Exception ex) { keywordFileUnreadable = true; SetStatus("キーワードの読み込みに失敗しました: " + ex.Message, true); }
         RefreshKeywordList();
     }
 
@@ -260,6 +263,7 @@ public class MainForm : Form
     {
         string k = keywordInput.Text.Trim();
         if (k.Length == 0) { SetStatus("キーワードを入力してください。", true); return; }
+        if (keywordFileUnreadable) { SetStatus("キーワードファイルを読み込めなかったため、上書きせずに保存を中止しました。", true); return; }
         // List.Contains uses ordinal string equality, so keywords that differ only in case are
         // both kept; this check means each stored text appears once.
         if (keywords.Contains(k)) { SetStatus("同じキーワードが既に登録されています。", true); return; }
@@ -332,43 +336,53 @@ public class MainForm : Form
         list.Items.Clear();
         preview.Clear();
         int shown = 0;
-        using (var cmd = conn.CreateCommand())
+        long total;
+        // A busy or damaged index makes a query throw; the error goes to the status label and
+        // EndUpdate always runs, so the list keeps redrawing.
+        try
         {
-            // The WHERE text holds only fixed column names, operators and $-keys; every typed
-            // value reaches SQLite through the parameters.
-            cmd.CommandText = $@"
-                SELECT received, sender, sender_email, subject, recipient, entry_id, store_id, body
-                FROM mails WHERE {where}
-                ORDER BY received DESC LIMIT {MaxRows};";
-            // Parameters belong to a command, so the same dictionary is added again to the COUNT
-            // command below.
-            AddParams(cmd, pars);
-            using var r = cmd.ExecuteReader();
-            while (r.Read())
+            using (var cmd = conn.CreateCommand())
             {
-                var row = new MailRow
+                // The WHERE text holds only fixed column names, operators and $-keys; every typed
+                // value reaches SQLite through the parameters.
+                cmd.CommandText = $@"
+                    SELECT received, sender, sender_email, subject, recipient, entry_id, store_id, body
+                    FROM mails WHERE {where}
+                    ORDER BY received DESC LIMIT {MaxRows};";
+                // Parameters belong to a command, so the same dictionary is added again to the COUNT
+                // command below.
+                AddParams(cmd, pars);
+                using var r = cmd.ExecuteReader();
+                while (r.Read())
                 {
-                    Received = r.GetString(0), Sender = S(r, 1), Email = S(r, 2), Subject = S(r, 3),
-                    Recipient = S(r, 4), EntryId = S(r, 5), StoreId = S(r, 6), Body = S(r, 7),
-                };
-                var item = new ListViewItem(new[] { row.Received, row.Sender, row.Email, row.Subject, row.Recipient });
-                // The full MailRow, body included, travels with the item for ShowPreview and
-                // OpenSelected.
-                item.Tag = row;
-                list.Items.Add(item);
-                shown++;
+                    var row = new MailRow
+                    {
+                        Received = r.GetString(0), Sender = S(r, 1), Email = S(r, 2), Subject = S(r, 3),
+                        Recipient = S(r, 4), EntryId = S(r, 5), StoreId = S(r, 6), Body = S(r, 7),
+                    };
+                    var item = new ListViewItem(new[] { row.Received, row.Sender, row.Email, row.Subject, row.Recipient });
+                    // The full MailRow, body included, travels with the item for ShowPreview and
+                    // OpenSelected.
+                    item.Tag = row;
+                    list.Items.Add(item);
+                    shown++;
+                }
+            }
+            using (var cmd = conn.CreateCommand())
+            {
+                // Uses the same WHERE and parameters without LIMIT, so total counts every match, not
+                // just the rows shown.
+                cmd.CommandText = "SELECT COUNT(*) FROM mails WHERE " + where + ";";
+                AddParams(cmd, pars);
+                total = (long)cmd.ExecuteScalar()!;
             }
         }
-        long total;
-        using (var cmd = conn.CreateCommand())
+        catch (SqliteException ex)
         {
-            // Uses the same WHERE and parameters without LIMIT, so total counts every match, not
-            // just the rows shown.
-            cmd.CommandText = "SELECT COUNT(*) FROM mails WHERE " + where + ";";
-            AddParams(cmd, pars);
-            total = (long)cmd.ExecuteScalar()!;
+            SetStatus("検索に失敗しました: " + ex.Message, true);
+            return;
         }
-        list.EndUpdate();
+        finally { list.EndUpdate(); }
         SetStatus($"該当 {total} 件中、新しい順に {shown} 件を表示", false);
     }
 

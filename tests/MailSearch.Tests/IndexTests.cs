@@ -124,11 +124,13 @@ public class IndexTests : IDisposable
     }
 
     [Fact]
-    public void SearchAsksForASyncFirstAndThenForATerm()
+    public void SearchAsksForASyncFirstThenForATermAndReportsADamagedIndex()
     {
         Assert.StartsWith("まだ同期されていません。", Search(("", 0, "report")));
         Mailbox(new[] { Report() });
         Sync(full: true);
         Assert.Equal("検索語を入力してください。", Search());
+        File.WriteAllText(MailIndex.DbPath, new string('x', 4096));
+        Assert.StartsWith("検索に失敗しました: ", Search(("", 0, "report")));
     }
 }
