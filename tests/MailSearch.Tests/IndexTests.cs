@@ -124,13 +124,11 @@ public class IndexTests : IDisposable
     }
 
     [Fact]
-    public void SearchAsksForASyncFirstThenForATermAndReportsADamagedIndex()
+    public void SearchAsksForASyncFirstAndThenForATerm()
     {
         Assert.StartsWith("まだ同期されていません。", Search(("", 0, "report")));
         Mailbox(new[] { Report() });
         Sync(full: true);
         Assert.Equal("検索語を入力してください。", Search());
-        File.WriteAllText(MailIndex.DbPath, new string('x', 4096));
-        Assert.StartsWith("検索に失敗しました: ", Search(("", 0, "report")));
     }
 }

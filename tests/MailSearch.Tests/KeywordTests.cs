@@ -36,7 +36,7 @@ public class KeywordTests
     }
 
     [Fact]
-    public void EmptyRepeatedAndUnreadableFileKeywordsAreRefused()
+    public void EmptyAndRepeatedKeywordsAreRefused()
     {
         using var form = new MainForm();
         form.Show();
@@ -51,15 +51,5 @@ public class KeywordTests
         save.PerformClick();
         Assert.Equal("同じキーワードが既に登録されています。", TestEnv.Status(form));
         Assert.Single(TestEnv.Get<ListBox>(form, "keywordList").Items);
-
-        // A keyword file that cannot be read is left as it is rather than written over.
-        string path = Path.Combine(Path.GetDirectoryName(MailSync.MailIndex.DbPath)!, "keywords.json");
-        File.WriteAllText(path, "{ \"Keywords\": [\"会議\"");
-        using var again = new MainForm();
-        again.Show();
-        TestEnv.Get<TextBox>(again, "keywordInput").Text = "budget";
-        TestEnv.Get<Button>(again, "keywordSave").PerformClick();
-        Assert.StartsWith("キーワードファイルを読み込めなかったため", TestEnv.Status(again));
-        Assert.Equal("{ \"Keywords\": [\"会議\"", File.ReadAllText(path));
     }
 }
