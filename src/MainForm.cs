@@ -47,7 +47,7 @@ public class MainForm : Form
     readonly ComboBox[] opBoxes = new ComboBox[3];
     readonly ComboBox[] fieldBoxes = new ComboBox[3];
     readonly TextBox[] termBoxes = new TextBox[3];
-    readonly Button[] clearBoxes = new Button[3];
+    readonly Button[] clearButtons = new Button[3];
     readonly Button searchButton = new();
     readonly Button syncButton = new();
     readonly ListView list = new();
@@ -101,9 +101,9 @@ public class MainForm : Form
             // Copies the loop variable, because a for loop shares one variable across iterations
             // and every lambda would otherwise see 3.
             int r = i;
-            clearBoxes[i] = new Button { Text = "消去", Left = 493, Top = row, Width = 44, Height = 23 };
-            clearBoxes[i].Click += (s, e) => { termBoxes[r].Clear(); termBoxes[r].Focus(); };
-            Controls.Add(clearBoxes[i]);
+            clearButtons[i] = new Button { Text = "消去", Left = 493, Top = row, Width = 44, Height = 23 };
+            clearButtons[i].Click += (s, e) => { termBoxes[r].Clear(); termBoxes[r].Focus(); };
+            Controls.Add(clearButtons[i]);
         }
 
         searchButton.Text = "検索";
@@ -357,8 +357,8 @@ public class MainForm : Form
                 {
                     var row = new MailRow
                     {
-                        Received = r.GetString(0), Sender = S(r, 1), Email = S(r, 2), Subject = S(r, 3),
-                        Recipient = S(r, 4), EntryId = S(r, 5), StoreId = S(r, 6), Body = S(r, 7),
+                        Received = r.GetString(0), Sender = TextOrEmpty(r, 1), Email = TextOrEmpty(r, 2), Subject = TextOrEmpty(r, 3),
+                        Recipient = TextOrEmpty(r, 4), EntryId = TextOrEmpty(r, 5), StoreId = TextOrEmpty(r, 6), Body = TextOrEmpty(r, 7),
                     };
                     var item = new ListViewItem(new[] { row.Received, row.Sender, row.Email, row.Subject, row.Recipient });
                     // The full MailRow, body included, travels with the item for ShowPreview and
@@ -539,5 +539,5 @@ public class MainForm : Form
     /// <summary>
     /// Turns SQL NULL into an empty string for the text columns; column 0 is read directly.
     /// </summary>
-    static string S(SqliteDataReader r, int i) => r.IsDBNull(i) ? "" : r.GetString(i);
+    static string TextOrEmpty(SqliteDataReader r, int i) => r.IsDBNull(i) ? "" : r.GetString(i);
 }
