@@ -9,7 +9,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Data.Common;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text.Json;
@@ -397,7 +396,7 @@ public class MainForm : Form
             string term = termBoxes[i].Text.Trim();
             if (term.Length == 0) continue;
             string cond = BuildCond((string)fieldBoxes[i].SelectedItem!, term, pars);
-            where = where == null ? cond : "(" + where + ") " + (string)opBoxes[i].SelectedItem! + " " + cond;
+            where = where == null ? cond : "(" + where + ") " + opBoxes[i].SelectedItem + " " + cond;
         }
         return where;
     }
